@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using Xunit;
+
+// Every test touches the one shared helper, so they stay in one class, which xunit never runs in
+// parallel, and each disposes the lists it makes.
+public unsafe class CacheEntryListTests {
+    [Fact]
+    public void LoadEntriesAddsOneEntryPerDriveAndCountsEarlierLoads() {
+        DriveInfo[] drives = DriveInfo.GetDrives();
+        using (CacheEntryList list = new CacheEntryList()) {
+            Assert.Equal(drives.Length, list.LoadEntries());
+            Assert.Equal(2 * drives.Length, list.LoadEntries());
+            for (int i = 0; i < drives.Length; i++) {
+                Assert.Equal(drives[i].VolumeLabel, list[i].VolumeName);
+                Assert.Equal(drives[i].VolumeLabel, list[drives.Length + i].VolumeName);
+            }
+        }
+    }
+
+    [Fact]
+    public void CacheEntryReadsOneDrive() {
+        DriveInfo[] drives = DriveInfo.GetDrives();
+        int id = Array.FindIndex(drives, drive => drive.Name == "/");
+        using (CacheEntryList list = new CacheEntryList()) {
+            CacheEntry entry = new CacheEntry((uint)id);
+            list.Add(entry);
+            Assert.Equal(drives[id].VolumeLabel, entry.VolumeName);
+            Assert.Equal((ulong)drives[id].TotalSize, entry.VolumeTotal);
+            Assert.InRange(entry.AvailableFreeSpace, 1UL, entry.VolumeTotal);
+        }
+    }
+
+    [Fact]
+    public void DisposeReleasesTheSharedHelperAndMayBeRepeated() {
+        CacheEntryList list = new CacheEntryList();
+        list.LoadEntries();
+        Assert.True(NativeModule.g_DriveInfo != null);
+        list.Dispose();
+        Assert.True(NativeModule.g_DriveInfo == null);
+        list.Dispose();
+        Assert.True(NativeModule.g_DriveInfo == null);
+    }
+}
