@@ -5,6 +5,6 @@ using (CacheEntryList list = new CacheEntryList()) {
     int count = list.LoadEntries();
     for (int i = 0; i < count; i++) {
         CacheEntry entry = list[i];
-        Console.WriteLine($"{i + 1}/{count} {entry.VolumeName}: {entry.AvailableFreeSpace} of {entry.VolumeTotal} bytes free");
+        Console.WriteLine($"{i + 1}/{count} {entry.Name} ({entry.VolumeName}, {entry.DriveType}, {entry.FileSystem}): {entry.AvailableFreeSpace} of {entry.VolumeTotal} bytes free");
     }
 }

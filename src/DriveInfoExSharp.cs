@@ -68,6 +68,18 @@ public unsafe class CacheEntry : IDisposable {
     public ulong VolumeTotal {
         get { return m_VolumeTotal; }
     }
+
+    public string DriveType {
+        get { return m_DriveType; }
+    }
+
+    public string FileSystem {
+        get { return m_FileSystem; }
+    }
+
+    public string Name {
+        get { return m_Name; }
+    }
 }
 
 public class CacheEntryList : List<CacheEntry>, IDisposable {

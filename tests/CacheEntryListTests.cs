@@ -11,9 +11,12 @@ public unsafe class CacheEntryListTests {
         using (CacheEntryList list = new CacheEntryList()) {
             Assert.Equal(drives.Length, list.LoadEntries());
             Assert.Equal(2 * drives.Length, list.LoadEntries());
-            for (int i = 0; i < drives.Length; i++) {
-                Assert.Equal(drives[i].VolumeLabel, list[i].VolumeName);
-                Assert.Equal(drives[i].VolumeLabel, list[drives.Length + i].VolumeName);
+            for (int i = 0; i < list.Count; i++) {
+                DriveInfo drive = drives[i % drives.Length];
+                Assert.Equal(drive.VolumeLabel, list[i].VolumeName);
+                Assert.Equal(drive.Name, list[i].Name);
+                Assert.Equal(drive.DriveType.ToString(), list[i].DriveType);
+                Assert.Equal(drive.DriveFormat, list[i].FileSystem);
             }
         }
     }
@@ -26,6 +29,9 @@ public unsafe class CacheEntryListTests {
             CacheEntry entry = new CacheEntry((uint)id);
             list.Add(entry);
             Assert.Equal(drives[id].VolumeLabel, entry.VolumeName);
+            Assert.Equal("/", entry.Name);
+            Assert.Equal(drives[id].DriveType.ToString(), entry.DriveType);
+            Assert.Equal(drives[id].DriveFormat, entry.FileSystem);
             Assert.Equal((ulong)drives[id].TotalSize, entry.VolumeTotal);
             Assert.InRange(entry.AvailableFreeSpace, 1UL, entry.VolumeTotal);
         }
