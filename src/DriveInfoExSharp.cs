@@ -15,33 +15,35 @@ public unsafe class CacheEntry : IDisposable {
     /// change after construction.
     /// </summary>
     public CacheEntry(uint id) {
-        if (NativeModule.g_DriveInfo == null) {
-            void* raw = NativeModule.operator_new(16);
-            bool success = false;
-            DriveInfoMapper* info;
-            try {
-                if (raw != null) {
-                    info = NativeModule.ConstructDriveInfo(raw);
-                } else {
-                    info = null;
+        lock (NativeModule.g_Lock) {
+            if (NativeModule.g_DriveInfo == null) {
+                void* raw = NativeModule.operator_new(16);
+                bool success = false;
+                DriveInfoMapper* info;
+                try {
+                    if (raw != null) {
+                        info = NativeModule.ConstructDriveInfo(raw);
+                    } else {
+                        info = null;
+                    }
+                    success = true;
+                } finally {
+                    // success stays false only if ConstructDriveInfo throws, and then the raw block is
+                    // freed. Otherwise g_DriveInfo takes ownership of it.
+                    if (!success) {
+                        NativeModule.operator_delete(raw);
+                    }
                 }
-                success = true;
-            } finally {
-                // success stays false only if ConstructDriveInfo throws, and then the raw block is
-                // freed. Otherwise g_DriveInfo takes ownership of it.
-                if (!success) {
-                    NativeModule.operator_delete(raw);
-                }
+                NativeModule.g_DriveInfo = info;
             }
-            NativeModule.g_DriveInfo = info;
+            DriveInfoMapper* mapper = NativeModule.g_DriveInfo;
+            m_VolumeName = NativeModule.AcquireVolumeName(mapper, id);
+            m_DriveType = NativeModule.FetchDriveKind(mapper, id);
+            m_FileSystem = NativeModule.DeriveFileSystem(mapper, id);
+            m_Name = NativeModule.ExtractName(mapper, id);
+            m_AvailableFreeSpace = NativeModule.FetchAvailableSpace(mapper, id);
+            m_VolumeTotal = NativeModule.CollectTotalVolume(mapper, id);
         }
-        DriveInfoMapper* mapper = NativeModule.g_DriveInfo;
-        m_VolumeName = NativeModule.AcquireVolumeName(mapper, id);
-        m_DriveType = NativeModule.FetchDriveKind(mapper, id);
-        m_FileSystem = NativeModule.DeriveFileSystem(mapper, id);
-        m_Name = NativeModule.ExtractName(mapper, id);
-        m_AvailableFreeSpace = NativeModule.FetchAvailableSpace(mapper, id);
-        m_VolumeTotal = NativeModule.CollectTotalVolume(mapper, id);
     }
 
     ~CacheEntry() {
@@ -84,19 +86,21 @@ public unsafe class CacheEntry : IDisposable {
 
 public class CacheEntryList : List<CacheEntry>, IDisposable {
     public int LoadEntries() {
-        uint index;
-        // The entry ids run from 0 to length-1. A length of zero adds nothing.
-        uint length = NativeModule.GetLengthOfDriveInfoArray(NativeModule.DriveInfoGetAll());
+        lock (NativeModule.g_Lock) {
+            uint index;
+            // The entry ids run from 0 to length-1. A length of zero adds nothing.
+            uint length = NativeModule.GetLengthOfDriveInfoArray(NativeModule.DriveInfoGetAll());
 
-        index = 0;
-        if (0 < length) {
-            do {
-                Add(new CacheEntry(index));
-                index++;
-            } while (index < length);
+            index = 0;
+            if (0 < length) {
+                do {
+                    Add(new CacheEntry(index));
+                    index++;
+                } while (index < length);
+            }
+            // This count includes entries added by earlier calls, not only the ones added now.
+            return Count;
         }
-        // This count includes entries added by earlier calls, not only the ones added now.
-        return Count;
     }
 
     private void ReleaseAll() {
@@ -114,34 +118,36 @@ public class CacheEntryList : List<CacheEntry>, IDisposable {
     }
 
     private unsafe void ReleaseDriveInfoBlock() {
-        DriveInfoMapper* info;
-        if (NativeModule.g_DriveInfo == null) {
-            void* raw = NativeModule.operator_new(16);
-            bool success = false;
-            try {
-                if (raw != null) {
-                    info = NativeModule.ConstructDriveInfo(raw);
-                    success = true;
-                } else {
-                    info = null;
-                    success = true;
+        lock (NativeModule.g_Lock) {
+            DriveInfoMapper* info;
+            if (NativeModule.g_DriveInfo == null) {
+                void* raw = NativeModule.operator_new(16);
+                bool success = false;
+                try {
+                    if (raw != null) {
+                        info = NativeModule.ConstructDriveInfo(raw);
+                        success = true;
+                    } else {
+                        info = null;
+                        success = true;
+                    }
+                } finally {
+                    if (!success) {
+                        NativeModule.operator_delete(raw);
+                    }
                 }
-            } finally {
-                if (!success) {
-                    NativeModule.operator_delete(raw);
-                }
+                NativeModule.g_DriveInfo = info;
+                if (info == null) return;
             }
-            NativeModule.g_DriveInfo = info;
-            if (info == null) return;
+            // The helper is destroyed before its memory is freed. Setting g_DriveInfo to null
+            // afterwards lets the next CacheEntry build a fresh helper.
+            DriveInfoMapper* old = NativeModule.g_DriveInfo;
+            if (NativeModule.g_DriveInfo != null) {
+                NativeModule.DestroyDriveInfo(NativeModule.g_DriveInfo);
+                NativeModule.operator_delete(old);
+            }
+            NativeModule.g_DriveInfo = null;
         }
-        // The helper is destroyed before its memory is freed. Setting g_DriveInfo to null
-        // afterwards lets the next CacheEntry build a fresh helper.
-        DriveInfoMapper* old = NativeModule.g_DriveInfo;
-        if (NativeModule.g_DriveInfo != null) {
-            NativeModule.DestroyDriveInfo(NativeModule.g_DriveInfo);
-            NativeModule.operator_delete(old);
-        }
-        NativeModule.g_DriveInfo = null;
     }
 
     ~CacheEntryList() {

@@ -12,6 +12,9 @@ internal struct DriveInfoMapper {
 
 internal static unsafe class NativeModule {
     public static DriveInfoMapper* g_DriveInfo;
+    // Held while g_DriveInfo is built, read or released, so that a list's finalizer never frees
+    // the helper while another thread reads it.
+    public static readonly object g_Lock = new object();
 
     public static void* operator_new(int size) {
         return (void*)Marshal.AllocHGlobal(size);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 // Every test touches the one shared helper, so they stay in one class, which xunit never runs in
@@ -46,5 +47,19 @@ public unsafe class CacheEntryListTests {
         Assert.True(NativeModule.g_DriveInfo == null);
         list.Dispose();
         Assert.True(NativeModule.g_DriveInfo == null);
+
+        // Lists left undisposed release the helper from the finalizer thread while entries are built.
+        string name = DriveInfo.GetDrives()[0].Name;
+        Thread finalizing = new Thread(() => {
+            for (int i = 0; i < 100; i++) {
+                new CacheEntryList();
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
+        });
+        finalizing.Start();
+        while (finalizing.IsAlive) {
+            Assert.Equal(name, new CacheEntry(0).Name);
+        }
     }
 }
