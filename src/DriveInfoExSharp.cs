@@ -47,14 +47,14 @@ public unsafe class CacheEntry : IDisposable {
     }
 
     ~CacheEntry() {
-        Dispose2(false);
+        Dispose(false);
     }
 
-    protected virtual void Dispose2(bool disposing) {
+    protected virtual void Dispose(bool disposing) {
     }
 
     public void Dispose() {
-        Dispose2(true);
+        Dispose(true);
         GC.SuppressFinalize(this);
     }
 
@@ -151,10 +151,10 @@ public class CacheEntryList : List<CacheEntry>, IDisposable {
     }
 
     ~CacheEntryList() {
-        Dispose3(false);
+        Dispose(false);
     }
 
-    protected virtual void Dispose3(bool disposing) {
+    protected virtual void Dispose(bool disposing) {
         // Only explicit disposal touches the entries. The finalizer path releases just the shared
         // helper.
         if (disposing) {
@@ -165,7 +165,7 @@ public class CacheEntryList : List<CacheEntry>, IDisposable {
     }
 
     public void Dispose() {
-        Dispose3(true);
+        Dispose(true);
         GC.SuppressFinalize(this);
     }
 }
