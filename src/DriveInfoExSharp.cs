@@ -37,12 +37,12 @@ public unsafe class CacheEntry : IDisposable {
                 NativeModule.g_DriveInfo = info;
             }
             DriveInfoMapper* mapper = NativeModule.g_DriveInfo;
-            m_VolumeName = NativeModule.AcquireVolumeName(mapper, id);
-            m_DriveType = NativeModule.FetchDriveKind(mapper, id);
-            m_FileSystem = NativeModule.DeriveFileSystem(mapper, id);
-            m_Name = NativeModule.ExtractName(mapper, id);
-            m_AvailableFreeSpace = NativeModule.FetchAvailableSpace(mapper, id);
-            m_VolumeTotal = NativeModule.CollectTotalVolume(mapper, id);
+            m_VolumeName = NativeModule.GetVolumeName(mapper, id);
+            m_DriveType = NativeModule.GetDriveType(mapper, id);
+            m_FileSystem = NativeModule.GetFileSystem(mapper, id);
+            m_Name = NativeModule.GetName(mapper, id);
+            m_AvailableFreeSpace = NativeModule.GetAvailableFreeSpace(mapper, id);
+            m_VolumeTotal = NativeModule.GetVolumeTotal(mapper, id);
         }
     }
 

@@ -60,27 +60,27 @@ internal static unsafe class NativeModule {
         return (DriveInfo[])info->m_Drives.Target;
     }
 
-    public static string AcquireVolumeName(DriveInfoMapper* info, uint id) {
+    public static string GetVolumeName(DriveInfoMapper* info, uint id) {
         return Drives(info)[id].VolumeLabel;
     }
 
-    public static string FetchDriveKind(DriveInfoMapper* info, uint id) {
+    public static string GetDriveType(DriveInfoMapper* info, uint id) {
         return Drives(info)[id].DriveType.ToString();
     }
 
-    public static string DeriveFileSystem(DriveInfoMapper* info, uint id) {
+    public static string GetFileSystem(DriveInfoMapper* info, uint id) {
         return Drives(info)[id].DriveFormat;
     }
 
-    public static string ExtractName(DriveInfoMapper* info, uint id) {
+    public static string GetName(DriveInfoMapper* info, uint id) {
         return Drives(info)[id].Name;
     }
 
-    public static ulong FetchAvailableSpace(DriveInfoMapper* info, uint id) {
+    public static ulong GetAvailableFreeSpace(DriveInfoMapper* info, uint id) {
         return (ulong)Drives(info)[id].AvailableFreeSpace;
     }
 
-    public static ulong CollectTotalVolume(DriveInfoMapper* info, uint id) {
+    public static ulong GetVolumeTotal(DriveInfoMapper* info, uint id) {
         return (ulong)Drives(info)[id].TotalSize;
     }
 
