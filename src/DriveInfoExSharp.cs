@@ -107,9 +107,9 @@ public class CacheEntryList : List<CacheEntry>, IDisposable {
         using (List<CacheEntry>.Enumerator enumerator = GetEnumerator()) {
             if (enumerator.MoveNext()) {
                 do {
-                    IDisposable driveInfo = enumerator.Current;
-                    if (driveInfo != null) {
-                        driveInfo.Dispose();
+                    IDisposable entry = enumerator.Current;
+                    if (entry != null) {
+                        entry.Dispose();
                     }
                 } while (enumerator.MoveNext());
             }
