@@ -141,10 +141,9 @@ public class CacheEntryList : List<CacheEntry>, IDisposable {
             }
             // The helper is destroyed before its memory is freed. Setting g_DriveInfo to null
             // afterwards lets the next CacheEntry build a fresh helper.
-            DriveInfoMapper* old = NativeModule.g_DriveInfo;
             if (NativeModule.g_DriveInfo != null) {
                 NativeModule.DestroyDriveInfo(NativeModule.g_DriveInfo);
-                NativeModule.operator_delete(old);
+                NativeModule.operator_delete(NativeModule.g_DriveInfo);
             }
             NativeModule.g_DriveInfo = null;
         }
